@@ -84,6 +84,12 @@ namespace LiveScanner
                         {
                             frame = Mp3Frame.LoadFromStream(assembler);
                         }
+                        catch (EndOfStreamException)
+                        {
+                            // Frame not complete yet: wait for more data
+                            assembler.Position = framePos;
+                            break;
+                        }
                         catch
                         {
                             assembler.Position = framePos + 1;

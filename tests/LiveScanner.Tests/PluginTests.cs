@@ -1,7 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
-using System.Threading;
+using Feed;
 using RagePluginHook;
 using Xunit;
 
@@ -38,6 +39,9 @@ namespace LiveScanner.Tests
 
     public class PluginTests : IClassFixture<Game>
     {
+        // The level (RMS, full scale 1) of the feed stand-in's tone as decoded, before any volume.
+        private const double ToneLevel = 0.336;
+        private static readonly string Tone = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tone.mp3");
         private readonly Game _game;
 
         public PluginTests(Game game)
@@ -45,10 +49,25 @@ namespace LiveScanner.Tests
             _game = game;
         }
 
-        private void WriteIni(string text)
+        private static void WriteIni(string text)
         {
             File.WriteAllText("Plugins/LiveScanner.ini", text);
-            _game.Run("duty off", "duty on");
+        }
+
+        // The level of the last half second that the audio device stand-in played, as a share of MaxVolume (0.5).
+        private static double Level()
+        {
+            string wav = Directory.GetFiles(".", "out-*.wav").OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Substring(4))).Last();
+            using (var file = new FileStream(wav, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                var samples = new byte[22050];
+                file.Seek(-samples.Length, SeekOrigin.End);
+                file.Read(samples, 0, samples.Length);
+                double sum = 0;
+                for (int i = 0; i < samples.Length; i += 2)
+                    sum += Math.Pow(BitConverter.ToInt16(samples, i) / 32768.0, 2);
+                return Math.Sqrt(sum / (samples.Length / 2)) / (0.5 * ToneLevel);
+            }
         }
 
         [Fact]
@@ -77,7 +96,7 @@ namespace LiveScanner.Tests
         public void OffDutyDrawsNothingAndIgnoresTheKey()
         {
             WriteIni("");
-            string output = _game.Run("duty off", "press F1", "hud");
+            string output = _game.Run("duty on", "duty off", "press F1", "hud");
             Assert.DoesNotContain("[Notification] ~b~LiveScanner~w~ ~", output);
             Assert.Contains("No text drawn.", output);
             output = _game.Run("duty on", "hud");
@@ -89,12 +108,85 @@ namespace LiveScanner.Tests
         public void KeyPressTogglesOnceEachTime()
         {
             WriteIni("");
-            string output = _game.Run("press F1", "hud");
+            string output = _game.Run("duty off", "duty on", "press F1", "hud");
             Assert.Equal(1, output.Split(new[] { "LiveScanner~w~ ~r~OFF" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("SCANNER OFF colour (200, 80, 80, 220)", output);
             output = _game.Run("press F1", "hud");
             Assert.Contains("LiveScanner~w~ ~g~ON", output);
             Assert.Contains("SCANNER ON", output);
+        }
+
+        [Fact]
+        public void FeedPlaysThroughTheAudioDevice()
+        {
+            using (var feed = new FeedServer(0, Tone))
+            {
+                WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
+                string output = _game.Run("duty off", "duty on", "goto 0 1000", "spawn 0 1000 18", "enter", "wait 2");
+                Assert.Contains("[LiveScanner] HTTP connected. Reading stream...", output);
+                Assert.Contains("[LiveScanner] First frame: 22050Hz, Mono, 32000bps", output);
+                Assert.Contains("[LiveScanner] Stream playing.", output);
+                Assert.InRange(Level(), 0.9, 1.1);
+            }
+        }
+
+        [Fact]
+        public void OnlyAnExistingPoliceVehicleCarriesTheRadio()
+        {
+            using (var feed = new FeedServer(0, Tone))
+            {
+                WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
+                _game.Run("duty off", "duty on", "spawn 2000 0 1", "spawn 2010 0 18", "goto 2000 0", "enter", "wait 1.5");
+                Assert.InRange(Level(), 0, 0.01);
+                _game.Run("goto 2010 0", "enter", "wait 1");
+                Assert.InRange(Level(), 0.9, 1.1);
+                _game.Run("exit", "delete", "wait 1");
+                Assert.InRange(Level(), 0, 0.01);
+            }
+        }
+
+        [Fact]
+        public void VolumeFallsWithDistanceAndRisesWithAnOpenDoor()
+        {
+            using (var feed = new FeedServer(0, Tone))
+            {
+                WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
+                _game.Run("duty off", "duty on", "goto 3000 0", "spawn 3000 0 18", "enter", "wait 1.5");
+                Assert.InRange(Level(), 0.9, 1.1);
+                _game.Run("exit", "goto 3000 -2", "wait 1");
+                Assert.InRange(Level(), 0.09, 0.11);
+                _game.Run("door 0 1", "wait 1");
+                Assert.InRange(Level(), 0.225, 0.275);
+                _game.Run("goto 3000 -14", "wait 1");
+                Assert.InRange(Level(), 0.11, 0.14);
+                _game.Run("goto 3000 -30", "wait 1");
+                Assert.InRange(Level(), 0, 0.001);
+            }
+        }
+
+        [Fact]
+        public void LostStreamReconnects()
+        {
+            var feed = new FeedServer(0, Tone);
+            int port = feed.Port;
+            WriteIni("[Stream]\nUrl=http://127.0.0.1:" + port + "/\n");
+            _game.Run("duty off", "duty on", "goto 4000 0", "spawn 4000 0 18", "enter", "wait 1.5");
+            feed.Dispose();
+            string output = _game.Run("wait 5");
+            Assert.Contains("[LiveScanner] Stream ended.", output);
+            Assert.Contains("[LiveScanner] Reconnecting (1/5)...", output);
+            Assert.Contains("[LiveScanner] Stream error", output);
+            Assert.DoesNotContain("(2/5)", output);
+            Assert.Contains("[LiveScanner] Reconnecting (2/5)...", _game.Run("wait 6"));
+            using (feed = new FeedServer(port, Tone))
+            {
+                Assert.Contains("[LiveScanner] Stream playing.", _game.Run("wait 11"));
+                Assert.InRange(Level(), 0.9, 1.1);
+            }
+            output = _game.Run("wait 51");
+            Assert.Contains("[LiveScanner] Reconnecting (1/5)...", output);
+            Assert.Contains("[LiveScanner] Reconnecting (5/5)...", output);
+            Assert.DoesNotContain("(6/5)", output);
         }
     }
 }
