@@ -119,7 +119,9 @@ namespace LiveScanner
                             // still leaves room for incoming samples.
                             _buffer.BufferDuration = TimeSpan.FromSeconds(30);
                             _buffer.DiscardOnBufferOverflow = true;
-                            _volumeProvider = new VolumeProvider(_buffer) { Volume = _targetVolume };
+                            // A mono feed is made stereo so that it can be panned
+                            _volumeProvider = new VolumeProvider(decompressor.OutputFormat.Channels == 1
+                                ? new MonoToStereoProvider16(_buffer) : (IWaveProvider)_buffer) { Volume = _targetVolume, Pan = _targetPan };
                             _waveOut = new WasapiOut(AudioClientShareMode.Shared, 200);
                             _waveOut.Init(_volumeProvider);
                             _waveOut.Play();
@@ -204,6 +206,8 @@ namespace LiveScanner
         public void SetPan(float pan)
         {
             _targetPan = Math.Max(-1f, Math.Min(1f, pan));
+            if (_volumeProvider != null && _connected)
+                _volumeProvider.Pan = _targetPan;
         }
 
         public void Tick()
@@ -267,6 +271,7 @@ namespace LiveScanner
         {
             private readonly IWaveProvider _source;
             public float Volume { get; set; } = 1.0f;
+            public float Pan { get; set; }
 
             public VolumeProvider(IWaveProvider source)
             {
@@ -279,12 +284,14 @@ namespace LiveScanner
             {
                 int read = _source.Read(buffer, offset, count);
                 float vol = Volume;
-                if (vol < 0.999f)
+                float pan = Pan;
+                if (vol < 0.999f || pan != 0f)
                 {
                     for (int i = 0; i < read; i += 2)
                     {
                         short sample = (short)(buffer[offset + i] | (buffer[offset + i + 1] << 8));
-                        sample = (short)(sample * vol);
+                        // Left and right samples alternate: +1 pan silences the left, -1 the right
+                        sample = (short)(sample * vol * (i % 4 == 0 ? 1f - Math.Max(0f, pan) : 1f + Math.Min(0f, pan)));
                         buffer[offset + i] = (byte)(sample & 0xFF);
                         buffer[offset + i + 1] = (byte)((sample >> 8) & 0xFF);
                     }

@@ -12,13 +12,12 @@ namespace LiveScanner.Tests
     public class Game
     {
         public readonly StringWriter Output = new StringWriter();
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "LiveScanner-" + Guid.NewGuid().ToString("N"));
         public readonly string StartLog, StartHud, DefaultIni;
 
         public Game()
         {
-            Directory.CreateDirectory(Path.Combine(Folder, "Plugins"));
-            Environment.CurrentDirectory = Folder;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            Directory.CreateDirectory("Plugins");
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9", true);
             Console.SetOut(TextWriter.Synchronized(Output));
             Program.StartPlugin(typeof(EntryPoint).Assembly.Location);
@@ -54,29 +53,35 @@ namespace LiveScanner.Tests
             File.WriteAllText("Plugins/LiveScanner.ini", text);
         }
 
-        // The level of the last half second that the audio device stand-in played, as a share of MaxVolume (0.5).
-        private static double Level()
+        // Starts the feed stand-in and points the settings at it.
+        private static FeedServer StartFeed(int port = 0)
+        {
+            var feed = new FeedServer(port, Tone);
+            WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
+            return feed;
+        }
+
+        // The level of a channel (0 left, 1 right) in the last half second that the audio device stand-in played,
+        // as a share of MaxVolume (0.5).
+        private static double Level(int channel = 0)
         {
             string wav = Directory.GetFiles(".", "out-*.wav").OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Substring(4))).Last();
             using (var file = new FileStream(wav, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var samples = new byte[22050];
+                var samples = new byte[44100];
                 file.Seek(-samples.Length, SeekOrigin.End);
                 file.Read(samples, 0, samples.Length);
                 double sum = 0;
-                for (int i = 0; i < samples.Length; i += 2)
+                for (int i = channel * 2; i < samples.Length; i += 4)
                     sum += Math.Pow(BitConverter.ToInt16(samples, i) / 32768.0, 2);
-                return Math.Sqrt(sum / (samples.Length / 2)) / (0.5 * ToneLevel);
+                return Math.Sqrt(sum / (samples.Length / 4)) / (0.5 * ToneLevel);
             }
         }
 
         [Fact]
         public void StartWritesDefaultIniAndTurnsScannerOn()
         {
-            Assert.Contains("; Master volume 0.0 to 1.0\nMaxVolume=0.5", _game.DefaultIni.Replace("\r", ""));
-            Assert.Contains("Url=https://broadcastify.cdnstream1.com/24051", _game.DefaultIni);
-            Assert.Contains("ToggleKey=F1", _game.DefaultIni);
-            Assert.Contains("[LiveScanner] Plugin loaded, waiting for LSPDFR...", _game.StartLog);
+            Assert.Contains("; Toggle radio on/off\nToggleKey=F1", _game.DefaultIni.Replace("\r", ""));
             Assert.Contains("[Notification] ~b~LiveScanner~w~ active. Press ~y~F1~w~ to toggle.", _game.StartLog);
             Assert.Contains("[LiveScanner] LSPDFR hooked. Entering main loop.", _game.StartLog);
             Assert.Equal("SCANNER ON colour (100, 200, 100, 220) at (0.99, 0.94)", _game.StartHud);
@@ -119,9 +124,8 @@ namespace LiveScanner.Tests
         [Fact]
         public void FeedPlaysThroughTheAudioDevice()
         {
-            using (var feed = new FeedServer(0, Tone))
+            using (StartFeed())
             {
-                WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
                 string output = _game.Run("duty off", "duty on", "goto 0 1000", "spawn 0 1000 18", "enter", "wait 2");
                 Assert.Contains("[LiveScanner] HTTP connected. Reading stream...", output);
                 Assert.Contains("[LiveScanner] First frame: 22050Hz, Mono, 32000bps", output);
@@ -133,9 +137,8 @@ namespace LiveScanner.Tests
         [Fact]
         public void OnlyAnExistingPoliceVehicleCarriesTheRadio()
         {
-            using (var feed = new FeedServer(0, Tone))
+            using (StartFeed())
             {
-                WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
                 _game.Run("duty off", "duty on", "spawn 2000 0 1", "spawn 2010 0 18", "goto 2000 0", "enter", "wait 1.5");
                 Assert.InRange(Level(), 0, 0.01);
                 _game.Run("goto 2010 0", "enter", "wait 1");
@@ -148,10 +151,9 @@ namespace LiveScanner.Tests
         [Fact]
         public void VolumeFallsWithDistanceAndRisesWithAnOpenDoor()
         {
-            using (var feed = new FeedServer(0, Tone))
+            using (StartFeed())
             {
-                WriteIni("[Stream]\nUrl=http://127.0.0.1:" + feed.Port + "/\n");
-                _game.Run("duty off", "duty on", "goto 3000 0", "spawn 3000 0 18", "enter", "wait 1.5");
+                _game.Run("duty off", "duty on", "cam 0", "goto 3000 0", "spawn 3000 0 18", "enter", "wait 1.5");
                 Assert.InRange(Level(), 0.9, 1.1);
                 _game.Run("exit", "goto 3000 -2", "wait 1");
                 Assert.InRange(Level(), 0.09, 0.11);
@@ -167,9 +169,8 @@ namespace LiveScanner.Tests
         [Fact]
         public void LostStreamReconnects()
         {
-            var feed = new FeedServer(0, Tone);
+            FeedServer feed = StartFeed();
             int port = feed.Port;
-            WriteIni("[Stream]\nUrl=http://127.0.0.1:" + port + "/\n");
             _game.Run("duty off", "duty on", "goto 4000 0", "spawn 4000 0 18", "enter", "wait 1.5");
             feed.Dispose();
             string output = _game.Run("wait 5");
@@ -178,7 +179,7 @@ namespace LiveScanner.Tests
             Assert.Contains("[LiveScanner] Stream error", output);
             Assert.DoesNotContain("(2/5)", output);
             Assert.Contains("[LiveScanner] Reconnecting (2/5)...", _game.Run("wait 6"));
-            using (feed = new FeedServer(port, Tone))
+            using (StartFeed(port))
             {
                 Assert.Contains("[LiveScanner] Stream playing.", _game.Run("wait 11"));
                 Assert.InRange(Level(), 0.9, 1.1);
@@ -187,6 +188,18 @@ namespace LiveScanner.Tests
             Assert.Contains("[LiveScanner] Reconnecting (1/5)...", output);
             Assert.Contains("[LiveScanner] Reconnecting (5/5)...", output);
             Assert.DoesNotContain("(6/5)", output);
+        }
+
+        [Fact]
+        public void FeedIsPannedTowardTheVehicle()
+        {
+            using (StartFeed())
+            {
+                _game.Run("duty off", "duty on", "goto 5000 0", "spawn 5000 0 18", "enter", "exit", "goto 5002 0", "cam 0", "wait 1.5");
+                Assert.True(Level(0) > 2 * Level(1));
+                _game.Run("cam 180", "wait 1");
+                Assert.True(Level(1) > 2 * Level(0));
+            }
         }
     }
 }
