@@ -29,7 +29,7 @@ namespace Feed
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
         public static void Main(string[] args)
         {

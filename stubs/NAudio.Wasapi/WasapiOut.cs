@@ -30,7 +30,7 @@ namespace NAudio.Wave
 
         public float Volume { get; set; } = 1f;
         public PlaybackState PlaybackState { get; private set; }
-        public WaveFormat OutputWaveFormat => _source.WaveFormat;
+        public WaveFormat OutputWaveFormat { get { return _source.WaveFormat; } }
         public event EventHandler<StoppedEventArgs> PlaybackStopped { add { } remove { } }
 
         public void Init(IWaveProvider waveProvider)

@@ -50,19 +50,22 @@ namespace NAudio.Wave
                 Reset();
             }
 
-            public int SampleRate => _frame.SampleRate;
-            public int SampleRateIndex => (_frame.RawData[2] >> 2) & 3;
-            public int FrameLength => _frame.FrameLength;
-            public int BitRate => _frame.BitRate;
-            public NLayer.MpegVersion Version => (NLayer.MpegVersion)Enum.Parse(typeof(NLayer.MpegVersion), _frame.MpegVersion.ToString());
-            public NLayer.MpegLayer Layer => (NLayer.MpegLayer)(4 - (int)_frame.MpegLayer);
-            public MpegChannelMode ChannelMode => (MpegChannelMode)(int)_frame.ChannelMode;
-            public int ChannelModeExtension => _frame.ChannelExtension;
-            public int SampleCount => _frame.SampleCount;
-            public int BitRateIndex => _frame.BitRateIndex;
-            public bool IsCopyrighted => _frame.Copyright;
-            public bool HasCrc => _frame.CrcPresent;
-            public bool IsCorrupted => false;
+            public int SampleRate { get { return _frame.SampleRate; } }
+            public int SampleRateIndex { get { return (_frame.RawData[2] >> 2) & 3; } }
+            public int FrameLength { get { return _frame.FrameLength; } }
+            public int BitRate { get { return _frame.BitRate; } }
+            public NLayer.MpegVersion Version
+            {
+                get { return (NLayer.MpegVersion)Enum.Parse(typeof(NLayer.MpegVersion), _frame.MpegVersion.ToString()); }
+            }
+            public NLayer.MpegLayer Layer { get { return (NLayer.MpegLayer)(4 - (int)_frame.MpegLayer); } }
+            public MpegChannelMode ChannelMode { get { return (MpegChannelMode)(int)_frame.ChannelMode; } }
+            public int ChannelModeExtension { get { return _frame.ChannelExtension; } }
+            public int SampleCount { get { return _frame.SampleCount; } }
+            public int BitRateIndex { get { return _frame.BitRateIndex; } }
+            public bool IsCopyrighted { get { return _frame.Copyright; } }
+            public bool HasCrc { get { return _frame.CrcPresent; } }
+            public bool IsCorrupted { get { return false; } }
 
             public void Reset()
             {

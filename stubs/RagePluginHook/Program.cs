@@ -56,15 +56,15 @@ namespace RagePluginHook
         {
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return null;
-            if (words[0] == "wait")
-            {
-                Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], CultureInfo.InvariantCulture)));
-                return null;
-            }
             string answer = null;
             int frames = 2;
             try
             {
+                if (words[0] == "wait")
+                {
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], CultureInfo.InvariantCulture)));
+                    return null;
+                }
                 lock (GameFiber.GameThread)
                 {
                     Ped player = Game.LocalPlayer.Character;
@@ -99,7 +99,7 @@ namespace RagePluginHook
                         case "delete 1":
                             nearest.Deleted = true;
                             World.Vehicles.Remove(nearest);
-                            if (player.CurrentVehicle == nearest) player.CurrentVehicle = null;
+                            if (player.CurrentVehicle == nearest) goto case "exit 1";
                             break;
                         case "cam 2":
                             World.CamHeading = float.Parse(words[1], CultureInfo.InvariantCulture);

@@ -155,10 +155,25 @@ namespace Rage.Native
     {
         internal object Value;
 
-        public static implicit operator NativeArgument(int value) { return new NativeArgument { Value = value }; }
-        public static implicit operator NativeArgument(float value) { return new NativeArgument { Value = value }; }
-        public static implicit operator NativeArgument(bool value) { return new NativeArgument { Value = value }; }
-        public static implicit operator NativeArgument(string value) { return new NativeArgument { Value = value }; }
+        public static implicit operator NativeArgument(int value)
+        {
+            return new NativeArgument { Value = value };
+        }
+
+        public static implicit operator NativeArgument(float value)
+        {
+            return new NativeArgument { Value = value };
+        }
+
+        public static implicit operator NativeArgument(bool value)
+        {
+            return new NativeArgument { Value = value };
+        }
+
+        public static implicit operator NativeArgument(string value)
+        {
+            return new NativeArgument { Value = value };
+        }
     }
 
     public static class NativeFunction
