@@ -1,4 +1,4 @@
-// Stand-in for the Broadcastify feed: serves an MP3 (tone.mp3, a steady tone, by default) at http://127.0.0.1:PORT/
+// Stand-in for the Broadcastify feed: serves an MP3 (the program serves tone.mp3, a steady tone) at http://127.0.0.1:PORT/
 // as an endless live stream, the file looped and sent in tenths of a second at its bit rate after a second's burst,
 // until it is stopped.
 using System;
@@ -33,8 +33,7 @@ namespace Feed
 
         public static void Main(string[] args)
         {
-            string mp3 = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tone.mp3");
-            using (var feed = new FeedServer(int.Parse(args[0]), mp3))
+            using (var feed = new FeedServer(int.Parse(args[0]), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tone.mp3")))
             {
                 Console.WriteLine("Feed at http://127.0.0.1:" + feed.Port + "/");
                 Thread.Sleep(Timeout.Infinite);
