@@ -88,6 +88,7 @@ namespace LiveScanner
         {
             if (onDuty)
             {
+                Shutdown();
                 Settings.Load();
                 _radio = new RadioPlayer(Settings.StreamUrl);
                 _enabled = true;

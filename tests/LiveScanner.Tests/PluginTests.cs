@@ -107,6 +107,14 @@ namespace LiveScanner.Tests
             output = _game.Run("duty on", "hud");
             Assert.Contains("LiveScanner~w~ active. Press ~y~F1~w~ to toggle.", output);
             Assert.Contains("SCANNER ON", output);
+            using (StartFeed())
+            {
+                // Going on duty while on duty leaves one stream playing
+                _game.Run("duty on", "duty on", "wait 1.5");
+                var sizes = Directory.GetFiles(".", "out-*.wav").ToDictionary(file => file, file => new FileInfo(file).Length);
+                _game.Run("wait 1");
+                Assert.Equal(1, sizes.Count(file => new FileInfo(file.Key).Length > file.Value));
+            }
         }
 
         [Fact]
