@@ -125,15 +125,15 @@ namespace LiveScanner
             int g = on ? 200 : 80;
             int b = on ? 100 : 80;
 
-            NativeFunction.CallByHash<uint>(7412968334783068634ul, new NativeArgument[] { (NativeArgument)0 });
-            NativeFunction.CallByHash<uint>(560759698880214217ul, new NativeArgument[] { (NativeArgument)0.0f, (NativeArgument)0.28f });
-            NativeFunction.CallByHash<uint>(13721100270610396226ul, new NativeArgument[] { (NativeArgument)r, (NativeArgument)g, (NativeArgument)b, (NativeArgument)220 });
-            NativeFunction.CallByHash<uint>(2671724955187806462ul, new NativeArgument[] { });
-            NativeFunction.CallByHash<uint>(7727128373235543623ul, new NativeArgument[] { (NativeArgument)true });
-            NativeFunction.CallByHash<uint>(7139434236170869360ul, new NativeArgument[] { (NativeArgument)0.0f, (NativeArgument)0.99f });
-            NativeFunction.CallByHash<uint>(2736978246810207435ul, new NativeArgument[] { (NativeArgument)"STRING" });
-            NativeFunction.CallByHash<uint>(7789129354908300458ul, new NativeArgument[] { (NativeArgument)text });
-            NativeFunction.CallByHash<uint>(14772192000654010967ul, new NativeArgument[] { (NativeArgument)0.99f, (NativeArgument)0.94f });
+            NativeFunction.CallByHash<uint>(0x66E0276CC5F6B9DA, 0);
+            NativeFunction.CallByHash<uint>(0x07C837F9A01C34C9, 0.0f, 0.28f);
+            NativeFunction.CallByHash<uint>(0xBE6B23FFA53FB442, r, g, b, 220);
+            NativeFunction.CallByHash<uint>(0x2513DFB0FB8400FE);
+            NativeFunction.CallByHash<uint>(0x6B3C4650BC8BEE47, true);
+            NativeFunction.CallByHash<uint>(0x63145D9C883A1A70, 0.0f, 0.99f);
+            NativeFunction.CallByHash<uint>(0x25FBB336DF1804CB, "STRING");
+            NativeFunction.CallByHash<uint>(0x6C188BE134E074AA, text);
+            NativeFunction.CallByHash<uint>(0xCD015E5BB0D96A57, 0.99f, 0.94f);
         }
 
         private static void UpdateRadioVehicle(Ped player)
