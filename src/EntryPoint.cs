@@ -194,7 +194,7 @@ namespace LiveScanner
 
             float dx = _radioVehicle.Position.X - player.Position.X;
             float dy = _radioVehicle.Position.Y - player.Position.Y;
-            float worldAngle = (float)(System.Math.Atan2(-dx, dy) * (180.0 / System.Math.PI));
+            float worldAngle = (float)(Math.Atan2(-dx, dy) * (180.0 / Math.PI));
 
             Vector3 rot = NativeFunction.Natives.GET_GAMEPLAY_CAM_ROT<Vector3>(2);
             float camHeading = rot.Z;
@@ -203,8 +203,8 @@ namespace LiveScanner
             while (relative > 180f) relative -= 360f;
             while (relative < -180f) relative += 360f;
 
-            float pan = (float)-System.Math.Sin(relative * System.Math.PI / 180.0);
-            return (float)System.Math.Max(-1.0, System.Math.Min(1.0, pan));
+            float pan = (float)-Math.Sin(relative * Math.PI / 180.0);
+            return Math.Max(-1f, Math.Min(1f, pan));
         }
     }
 }
