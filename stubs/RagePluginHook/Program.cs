@@ -43,12 +43,13 @@ namespace RagePluginHook
             }
         }
 
-        // Loads the plugin, runs its EntryPoint.Main in a game fiber and returns once it has hooked LSPDFR.
+        // Loads the plugin, runs its EntryPoint.Main in a game fiber and returns once it has hooked LSPDFR and drawn a frame.
         public static void StartPlugin(string path)
         {
             MethodInfo main = Assembly.LoadFrom(path).GetTypes().First(t => t.Name == "EntryPoint").GetMethod("Main");
             GameFiber.StartNew(() => main.Invoke(null, null));
             while (!Functions.IsHooked) Thread.Sleep(100);
+            RunFrames(2);
         }
 
         // Runs one command between two frames, then lets the game run past it; returns what it prints, if anything.
@@ -115,9 +116,14 @@ namespace RagePluginHook
             {
                 answer = "Can't do \"" + line.Trim() + "\": " + e.Message;
             }
+            RunFrames(frames);
+            return answer;
+        }
+
+        private static void RunFrames(int frames)
+        {
             for (int end = World.Frame + frames, i = 0; World.Frame < end && i < 100; i++)
                 Thread.Sleep(10);
-            return answer;
         }
 
         private static Vector3 Position(string x, string y)
